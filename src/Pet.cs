@@ -412,7 +412,7 @@ namespace Pip {
 			switch (mode) {
 			case Mode.Patrol: {
 				double phase = age * 8.8;
-				look.Sprite = (int)phase % 4 == 2 ? Sprite.Walk2 : ((int)phase % 4 == 0 ? Sprite.Walk1 : Sprite.Sit);
+				look.Sprite = (int)phase % 4 == 2 ? Sprite.StepB : ((int)phase % 4 == 0 ? Sprite.StepA : Sprite.Stand);
 				// Lift is 1.8 at even whole phases, where a Walk frame begins, and 0 at odd ones.
 				look.Lift = 1.8f * (float)(0.5 + 0.5 * Math.Cos(phase * Math.PI));
 				break;
