@@ -116,7 +116,7 @@ static void pump(void)
     }
 }
 
-static Window bar(int x, int y, int width, int height, unsigned long color, Window parent, const char *class)
+static Window make_window(int x, int y, int width, int height, unsigned long color, Window parent, const char *class)
 {
     XSetWindowAttributes attributes = { .override_redirect = True, .background_pixel = color };
     Window window = XCreateWindow(display, parent, x, y, width, height, 0, CopyFromParent, InputOutput, CopyFromParent, CWOverrideRedirect | CWBackPixel, &attributes);
@@ -156,11 +156,11 @@ static Display *open_display(void)
     for (int i = 0; i < screen_count; i++)
     {
         XineramaScreenInfo *s = &screens[i];
-        Window band = bar(s->x_org, s->y_org + s->height - Band, s->width, Band, 0x2b3440, root, i == 0 ? "Shell_TrayWnd" : "Shell_SecondaryTrayWnd");
+        Window band = make_window(s->x_org, s->y_org + s->height - Band, s->width, Band, 0x2b3440, root, i == 0 ? "Shell_TrayWnd" : "Shell_SecondaryTrayWnd");
         XMapRaised(display, band);
         if (i == 0)
         {
-            square = bar(s->width - Square - 8, (Band - Square) / 2, Square, Square, 0xe97a32, band, "Pip_TrayIcon");
+            square = make_window(s->width - Square - 8, (Band - Square) / 2, Square, Square, 0xe97a32, band, "Pip_TrayIcon");
             XSelectInput(display, square, ButtonPressMask | ButtonReleaseMask);
         }
     }
@@ -186,7 +186,7 @@ static Window surface(Window window, int create)
         if (!surfaces[i].window)
         {
             surfaces[i].window = window;
-            surfaces[i].surface = bar(0, 0, 1, 1, 0, DefaultRootWindow(display), "Pip_Layered");
+            surfaces[i].surface = make_window(0, 0, 1, 1, 0, DefaultRootWindow(display), "Pip_Layered");
             XSelectInput(display, surfaces[i].surface, ButtonPressMask | ButtonReleaseMask | EnterWindowMask);
             return surfaces[i].surface;
         }
