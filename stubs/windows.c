@@ -55,7 +55,7 @@ static Atom clipboard_atom, post_atom;
 static Dib stock;
 static unsigned sequence;
 static Window listeners[MaxListeners];
-static int clipboard_open;
+static int clipboard_open, clipboard_read;
 static Memory *last_data;
 static char *names[MaxNames];
 static Cursor current_cursor;
@@ -458,9 +458,11 @@ int UpdateLayeredWindow(Window window, void *screen, POINT *destination, SIZE *s
         {
             uint32_t pixel = dib->pixels[(size_t)(origin->y + y) * dib->width + origin->x + x];
             unsigned alpha = pixel >> 24, color = 0;
-            if (alpha)
-                for (int shift = 0; shift < 24; shift += 8)
-                    color |= ((pixel >> shift & 0xff) * 255 / alpha > 255 ? 255 : (pixel >> shift & 0xff) * 255 / alpha) << shift;
+            for (int shift = 0; alpha && shift < 24; shift += 8)
+            {
+                unsigned channel = (pixel >> shift & 0xff) * 255 / alpha;
+                color |= (channel > 255 ? 255 : channel) << shift;
+            }
             colors[(size_t)y * width + x] = color;
             if (alpha * 17 / 256 > (unsigned)bayer[y & 3][x & 3]) mask[(size_t)y * row + x / 8] |= 1 << (x & 7);
         }
@@ -518,13 +520,14 @@ int OpenClipboard(Window window)
 {
     if (clipboard_open) return 0;
     clipboard_open = 1;
+    clipboard_read = 0;
     return 1;
 }
 
 int CloseClipboard(void)
 {
     int was = clipboard_open;
-    clipboard_open = 0;
+    clipboard_open = clipboard_read = 0;
     return was;
 }
 
@@ -556,28 +559,35 @@ static char *fetch(size_t *length)
     return (char *)data;
 }
 
-int IsClipboardFormatAvailable(unsigned format)
-{
-    size_t length;
-    char *text = format == 13 ? fetch(&length) : NULL;
-    if (text) XFree(text);
-    return text != NULL;
-}
-
-void *GetClipboardData(unsigned format)
+/* Reads the text once while the clipboard is open, so that asking whether it is there and then
+   for the text costs the owner one answer. */
+static Memory *read_text(void)
 {
     size_t length, written;
-    char *text = format == 13 ? fetch(&length) : NULL;
+    if (clipboard_read) return last_data;
+    clipboard_read = 1;
+    free(last_data);
+    last_data = NULL;
+    char *text = fetch(&length);
     if (!text) return NULL;
     char *wide = convert("UTF-16LE", "UTF-8", text, length, &written);
     XFree(text);
-    free(last_data);
     /* The block holds the text and its NUL, as a Windows memory handle does. */
     last_data = malloc(sizeof *last_data + written + 2);
     last_data->size = written + 2;
     memcpy(last_data->text, wide, written + 2);
     free(wide);
     return last_data;
+}
+
+int IsClipboardFormatAvailable(unsigned format)
+{
+    return format == 13 && read_text() != NULL;
+}
+
+void *GetClipboardData(unsigned format)
+{
+    return format == 13 ? read_text() : NULL;
 }
 
 void *GlobalLock(Memory *memory)
