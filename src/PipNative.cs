@@ -319,17 +319,11 @@ namespace Pip
     {
         private readonly IntPtr cursor;
         private Dib surface;
-        private Action<Point> leftDown;
-        private Action<Point> leftUp;
 
         internal bool Visible { get; private set; }
         internal Rectangle Bounds { get; private set; }
-        /// <summary>
-        /// The handler is combined or removed, then published with CompareExchange, retrying until
-        /// no other thread changed the field in between.
-        /// </summary>
-        internal event Action<Point> LeftDown { add { var thread = leftDown; Action<Point> observed, next; do { observed = thread; next = (Action<Point>)Delegate.Combine(observed, value); thread = System.Threading.Interlocked.CompareExchange(ref leftDown, next, observed); } while (thread != observed); } remove { var thread = leftDown; Action<Point> observed, next; do { observed = thread; next = (Action<Point>)Delegate.Remove(observed, value); thread = System.Threading.Interlocked.CompareExchange(ref leftDown, next, observed); } while (thread != observed); } }
-        internal event Action<Point> LeftUp { add { var thread = leftUp; Action<Point> observed, next; do { observed = thread; next = (Action<Point>)Delegate.Combine(observed, value); thread = System.Threading.Interlocked.CompareExchange(ref leftUp, next, observed); } while (thread != observed); } remove { var thread = leftUp; Action<Point> observed, next; do { observed = thread; next = (Action<Point>)Delegate.Remove(observed, value); thread = System.Threading.Interlocked.CompareExchange(ref leftUp, next, observed); } while (thread != observed); } }
+        internal event Action<Point> LeftDown;
+        internal event Action<Point> LeftUp;
 
         internal LayeredWindow(string caption, bool passThrough, bool handCursor)
         {
@@ -410,7 +404,7 @@ namespace Pip
                     return;
                 case Native.WmLeftDown:
                 case Native.WmLeftUp:
-                    var handler = message.Msg == Native.WmLeftDown ? leftDown : leftUp;
+                    var handler = message.Msg == Native.WmLeftDown ? LeftDown : LeftUp;
                     if (handler != null)
                     {
                         var point = Native.MessagePoint(message.LParam);

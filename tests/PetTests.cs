@@ -138,8 +138,8 @@ namespace Pip.Tests {
 		public void PatShowsTheHeartAndSettles() {
 			Pet pet = NewPet();
 			Point fox = Point.Round(new PointF((float)Get(pet, "x"), (float)Get(pet, "y") - 40));
-			((Action<Point>)Get(Get(pet, "body"), "leftDown"))(fox);
-			((Action<Point>)Get(Get(pet, "body"), "leftUp"))(fox);
+			((Action<Point>)Get(Get(pet, "body"), "LeftDown"))(fox);
+			((Action<Point>)Get(Get(pet, "body"), "LeftUp"))(fox);
 			Assert.InRange(Now(pet) - (double)Get(pet, "heartAt"), 0, 0.5);
 			Assert.Equal("Rest", Mode(pet));
 		}
@@ -261,8 +261,8 @@ namespace Pip.Tests {
 				return new Point(bounds.X + 173, bounds.Y + (int)(y * 1.5f));
 			};
 			Action<Point> click = delegate(Point point) {
-				((Action<Point>)Get(menu, "leftDown"))(point);
-				((Action<Point>)Get(menu, "leftUp"))(point);
+				((Action<Point>)Get(menu, "LeftDown"))(point);
+				((Action<Point>)Get(menu, "LeftUp"))(point);
 			};
 			float[] middles = new float[3];
 			for (int row = 0; row < 3; row++) {
