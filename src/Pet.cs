@@ -146,7 +146,7 @@ namespace Pip {
 				Point pointer = Native.CursorPosition();
 				Follow(pointer, now);
 				// Polling the key here ends the drag even without the body window's LeftUp event.
-				if (!Native.KeyDown(1)) Release(now);
+				if (!Native.KeyDown(Native.VkLeftButton)) Release(now);
 				break;
 			case Mode.Airborne:
 				Fall(dt, now);

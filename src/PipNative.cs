@@ -333,8 +333,8 @@ namespace Pip
             CreateHandle(new CreateParams
             {
                 Caption = caption,
-                Style = unchecked((int)0x80000000),
-                ExStyle = 0x08000000 | 0x00080000 | 0x00000080 | 0x00000008 | (passThrough ? 0x20 : 0)
+                Style = Native.Popup,
+                ExStyle = Native.NoActivate | 0x00080000 | Native.ToolWindow | 0x00000008 | (passThrough ? 0x20 : 0)
             });
             // 32649 is IDC_HAND and 32512 is IDC_ARROW.
             cursor = Native.LoadCursor(IntPtr.Zero, new IntPtr(handCursor ? 32649 : 32512));

@@ -16,8 +16,8 @@ namespace Pip {
 			taskbarCreated = Native.RegisterWindowMessage("TaskbarCreated");
 			CreateHandle(new CreateParams {
 				Caption = "Pip - Shell",
-				Style = unchecked((int)0x80000000),
-				ExStyle = unchecked((int)0x08000080) // TOOLWINDOW | NOACTIVATE
+				Style = Native.Popup,
+				ExStyle = Native.NoActivate | Native.ToolWindow
 			});
 		}
 
@@ -28,11 +28,11 @@ namespace Pip {
 				if (TrayMessage != null) TrayMessage(value, Native.MessagePoint(message.WParam));
 				return;
 			}
-			if (message.Msg == 0x031D && ClipboardChanged != null) ClipboardChanged();
+			if (message.Msg == Native.WmClipboardUpdate && ClipboardChanged != null) ClipboardChanged();
 			// A registered message gets its number only at run time, so it is compared against a
 			// field.
 			if (message.Msg == taskbarCreated && TaskbarCreated != null) TaskbarCreated();
-			if (message.Msg == 0x007E || message.Msg == 0x001A) {
+			if (message.Msg == Native.WmDisplayChange || message.Msg == Native.WmSettingChange) {
 				if (DisplayChanged != null) DisplayChanged();
 			}
 			base.WndProc(ref message);

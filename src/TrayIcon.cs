@@ -83,7 +83,7 @@ namespace Pip {
             return new IconData {
                 Size = (uint)Marshal.SizeOf(typeof(IconData)),
                 Window = host.Handle, Id = Id,
-                Message = 0x8001, Icon = icon.Handle,
+                Message = ShellWindow.TrayCallback, Icon = icon.Handle,
                 Tip = "Pip - Taskbar fox", Info = "", InfoTitle = ""
             };
         }
@@ -107,13 +107,13 @@ namespace Pip {
 
         private void Receive(int message, Point anchor) {
             switch (message) {
-            case 0x007B:
+            case Native.WmContextMenu:
             case Select: break;
             case KeySelect: break;
             default:
                 if (versionFour ||
                     (message != 0x0205 &&
-                     message != 0x0202)) { return; }
+                     message != Native.WmLeftUp)) { return; }
                 break;
             }
             // A second activation while the menu is open closes it.
@@ -155,8 +155,8 @@ namespace Pip {
             bounds = new Rectangle(x, y, width, height);
             // Remember buttons already down so the opening click is not read as a new press
             // outside.
-            leftWasDown = Native.KeyDown(0x01);
-            rightWasDown = Native.KeyDown(0x02);
+            leftWasDown = Native.KeyDown(Native.VkLeftButton);
+            rightWasDown = Native.KeyDown(Native.VkRightButton);
             pressed = -1;
             highlighted = RowAt(Native.CursorPosition());
             Redraw();
@@ -193,9 +193,9 @@ namespace Pip {
             }
             if (!menu.Visible) { return; }
             Point point = Native.CursorPosition();
-            bool left = Native.KeyDown(0x01), right = Native.KeyDown(0x02);
+            bool left = Native.KeyDown(Native.VkLeftButton), right = Native.KeyDown(Native.VkRightButton);
             // Escape, or a fresh press outside the menu, closes it.
-            if (Native.KeyDown(0x1B) || (!bounds.Contains(point) &&
+            if (Native.KeyDown(Native.VkEscape) || (!bounds.Contains(point) &&
                 ((left && !leftWasDown) || (right && !rightWasDown)))) {
                 Hide(); return;
             }
