@@ -143,8 +143,7 @@ namespace Pip {
 				}
 				break;
 			case Mode.Held:
-				Point pointer = Native.CursorPosition();
-				Follow(pointer, now);
+				Follow(Native.CursorPosition(), now);
 				// Polling the key here ends the drag even without the body window's LeftUp event.
 				if (!Native.KeyDown(Native.VkLeftButton)) Release(now);
 				break;
